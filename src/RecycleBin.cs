@@ -6,10 +6,10 @@ namespace CoreBoost;
 internal static class RecycleBin
 {
     /// <summary>
-    /// Pack = 4 sets the native layout of this struct, so the cbSize sent to the shell matches the
-    /// size it checks.
+    /// The default layout aligns the 64-bit fields on 8 bytes as the shell does in a 64-bit process,
+    /// so the cbSize sent to the shell matches the size it checks.
     /// </summary>
-    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    [StructLayout(LayoutKind.Sequential)]
     private struct SHQUERYRBINFO
     {
         public int cbSize;

@@ -11,9 +11,14 @@
 #include <stdlib.h>
 #include <string.h>
 
-#pragma pack(push, 4)
+/* Windows packs this struct on 1 byte in a 32-bit process and aligns it naturally in a 64-bit one. */
+#if INTPTR_MAX == INT32_MAX
+#pragma pack(push, 1)
+#endif
 typedef struct { int32_t cbSize; int64_t i64Size; int64_t i64NumItems; } SHQUERYRBINFO;
+#if INTPTR_MAX == INT32_MAX
 #pragma pack(pop)
+#endif
 
 #define S_OK 0
 #define E_FAIL ((int32_t)0x80004005)
