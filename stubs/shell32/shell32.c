@@ -11,14 +11,8 @@
 #include <stdlib.h>
 #include <string.h>
 
-/* Windows packs this struct on 1 byte in a 32-bit process and aligns it naturally in a 64-bit one. */
-#if INTPTR_MAX == INT32_MAX
-#pragma pack(push, 1)
-#endif
+/* Natural alignment, as the shell lays this struct out in a 64-bit process: 24 bytes. */
 typedef struct { int32_t cbSize; int64_t i64Size; int64_t i64NumItems; } SHQUERYRBINFO;
-#if INTPTR_MAX == INT32_MAX
-#pragma pack(pop)
-#endif
 
 #define S_OK 0
 #define E_FAIL ((int32_t)0x80004005)
