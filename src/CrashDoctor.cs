@@ -206,7 +206,7 @@ internal static class CrashDoctor
         var sys = SystemEvents(days);
         var app = AppEvents(days);
         var findings = new Dictionary<string, Finding>();
-        var timeline = new List<TL>();
+        var timeline = new List<TimelineEntry>();
 
         // Did we catch a blue screen record near this restart? They look related.
         var bugcheckTimes = new List<DateTime>();
@@ -247,7 +247,7 @@ internal static class CrashDoctor
                         raw, new[] { "update-gpu", "winupdate", "sfc" });
                 // When the code is not in BugChecks, TryGetValue leaves c null, so the timeline
                 // shows the hex code instead of a name.
-                timeline.Add(new TL(e.Time, "Blue screen", c?.Name ?? $"0x{code:X}"));
+                timeline.Add(new TimelineEntry(e.Time, "Blue screen", c?.Name ?? $"0x{code:X}"));
             }
             else if (e.Id == 4101)
             {
@@ -256,7 +256,7 @@ internal static class CrashDoctor
                     "Your screen probably went black for a moment or a game closed. Windows restarted the graphics driver" +
                     (driver != "" ? " (" + driver + ")" : "") + ". Usually fixed by a fresh graphics driver, or by undoing a GPU overclock. Overheating can cause it too.",
                     raw, new[] { "update-gpu", "undo-gpu-oc", "temps" });
-                timeline.Add(new TL(e.Time, "Driver reset", driver == "" ? "Graphics driver" : driver));
+                timeline.Add(new TimelineEntry(e.Time, "Driver reset", driver == "" ? "Graphics driver" : driver));
             }
             else if (e.Provider.Contains("WHEA"))
             {
@@ -268,7 +268,7 @@ internal static class CrashDoctor
                     fatal ? "Your CPU, RAM or another part reported an error that stopped the PC. This is almost always an unstable overclock, overheating, or a power problem."
                           : "A part of your PC reported a small error and fixed it. A few are harmless; lots of them can point to an unstable overclock or a PCIe device problem.",
                     raw, new[] { "undo-oc", "temps", "bios" });
-                timeline.Add(new TL(e.Time, "Hardware", fatal ? "Fatal hardware error" : "Corrected hardware error"));
+                timeline.Add(new TimelineEntry(e.Time, "Hardware", fatal ? "Fatal hardware error" : "Corrected hardware error"));
             }
         }
 
@@ -288,7 +288,7 @@ internal static class CrashDoctor
             Add("power", e.Time, "bad", "PC restarted without shutting down",
                 "Windows didn't get to shut down properly. Either the PC lost power, it froze and was reset with the power button, or it rebooted from a crash so fast nothing was saved. If it happens while gaming, overheating or the power supply are the usual causes.",
                 raw, new[] { "temps", "psu", "undo-oc", "update-gpu" });
-            timeline.Add(new TL(e.Time, "Sudden restart", "Kernel-Power 41"));
+            timeline.Add(new TimelineEntry(e.Time, "Sudden restart", "Kernel-Power 41"));
         }
 
         foreach (var e in app)
@@ -301,7 +301,7 @@ internal static class CrashDoctor
                 Add("hang-" + exe.ToLowerInvariant(), e.Time, "warn", Friendly(exe) + " stopped responding",
                     "The app froze and was closed. If it's a game, this is often a driver, overlay or storage slowdown.",
                     $"{e.Time:g}  Application Hang  Event 1002\n{Trim(e.Message)}", new[] { "update-game", "overlay", "update-gpu" });
-                timeline.Add(new TL(e.Time, "Froze", exe));
+                timeline.Add(new TimelineEntry(e.Time, "Froze", exe));
                 continue;
             }
             // Property 3 is read as the faulting module and property 6 as the exception code.
@@ -313,7 +313,7 @@ internal static class CrashDoctor
             Add("app-" + exe.ToLowerInvariant() + "-" + module.ToLowerInvariant(), e.Time, "warn",
                 Friendly(exe) + " crashed", explain,
                 $"{e.Time:g}  Application Error  Event 1000\nApp: {exe}\nFaulting module: {module}\nException code: {exc}", fixes);
-            timeline.Add(new TL(e.Time, "App crash", exe + " (" + module + ")"));
+            timeline.Add(new TimelineEntry(e.Time, "App crash", exe + " (" + module + ")"));
         }
 
         // "bad" findings come before "warn" ones, and within each group the most recent comes
@@ -377,7 +377,7 @@ internal static class CrashDoctor
 
     private static string Friendly(string exe) => string.IsNullOrEmpty(exe) ? "An app" : exe;
 
-    public record TL(DateTime time, string kind, string detail);
+    public record TimelineEntry(DateTime time, string kind, string detail);
 
     /// <summary>Pick a plain-language cause from the faulting module (the dll that crashed).</summary>
     private static (string explain, string[] fixes) ExplainAppCrash(string exe, string module, string exc)
