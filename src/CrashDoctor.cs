@@ -81,7 +81,7 @@ internal static class CrashDoctor
     /// <summary>
     /// Kind is always set to "" by Query.
     /// </summary>
-    public record Evt(DateTime Time, string Kind, string Provider, int Id, string Message, IList<System.Diagnostics.Eventing.Reader.EventProperty> Props);
+    public record Evt(DateTime Time, string Kind, string Provider, int Id, string Message, IList<EventProperty> Props);
 
     private static List<Evt> Query(string log, string xpath, int max = 400)
     {
@@ -101,10 +101,10 @@ internal static class CrashDoctor
                 // can't be loaded. The raw properties joined with " | " stand in for the message
                 // then.
                 try { msg = rec.FormatDescription(); } catch { }
-                IList<System.Diagnostics.Eventing.Reader.EventProperty> props;
+                IList<EventProperty> props;
                 // If Properties can't be read, an empty list keeps P() and the fallback message
                 // working.
-                try { props = rec.Properties; } catch { props = new List<System.Diagnostics.Eventing.Reader.EventProperty>(); }
+                try { props = rec.Properties; } catch { props = new List<EventProperty>(); }
                 if (msg == null) msg = string.Join(" | ", props.Select(p => p.Value?.ToString()));
                 // A record with no timestamp gets DateTime.MinValue, so it sorts as the oldest.
                 all.Add(new Evt(rec.TimeCreated ?? DateTime.MinValue, "", rec.ProviderName, rec.Id, msg, props));
