@@ -102,7 +102,7 @@ internal static class CrashDoctor
                 // then.
                 try { msg = rec.FormatDescription(); } catch { }
                 IList<EventProperty> props;
-                // If Properties can't be read, an empty list keeps P() and the fallback message
+                // If Properties can't be read, an empty list keeps Prop() and the fallback message
                 // working.
                 try { props = rec.Properties; } catch { props = new List<EventProperty>(); }
                 if (msg == null) msg = string.Join(" | ", props.Select(p => p.Value?.ToString()));
@@ -152,7 +152,7 @@ internal static class CrashDoctor
     /// Returns "" both when the index is past the end and when the value is null, so callers can
     /// call string methods without null checks.
     /// </summary>
-    private static string P(Evt e, int i) => i < e.Props.Count ? e.Props[i].Value?.ToString() ?? "" : "";
+    private static string Prop(Evt e, int i) => i < e.Props.Count ? e.Props[i].Value?.ToString() ?? "" : "";
 
     private sealed class Finding
     {
@@ -281,7 +281,7 @@ internal static class CrashDoctor
             if (bugcheckTimes.Any(b => Math.Abs((b - e.Time).TotalMinutes) < 15)) continue;
             // Property 0 is parsed as a decimal number. If parsing fails, bugcheck is 0 and the
             // BugcheckCode line is left out.
-            uint.TryParse(P(e, 0), out var bugcheck);
+            uint.TryParse(Prop(e, 0), out var bugcheck);
             // The code is shown both in decimal and in hex. For example, 278 is also shown as
             // 0x116.
             var raw = $"{e.Time:g}  Kernel-Power  Event 41\n" + Trim(e.Message) + (bugcheck != 0 ? $"\nBugcheckCode: {bugcheck} (0x{bugcheck:X})" : "");
@@ -293,7 +293,7 @@ internal static class CrashDoctor
 
         foreach (var e in app)
         {
-            var exe = P(e, 0);
+            var exe = Prop(e, 0);
             if (e.Id == 1002)
             {
                 // All hangs of the same exe (case-insensitive) merge into one finding. An empty
@@ -305,8 +305,8 @@ internal static class CrashDoctor
                 continue;
             }
             // Property 3 is read as the faulting module and property 6 as the exception code.
-            var module = P(e, 3);
-            var exc = P(e, 6);
+            var module = Prop(e, 3);
+            var exc = Prop(e, 6);
             var (explain, fixes) = ExplainAppCrash(exe, module, exc);
             // The key includes both the exe and the module, so one app crashing in two different
             // modules gives two separate findings.
